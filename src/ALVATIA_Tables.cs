@@ -316,7 +316,7 @@ namespace ALVATIA
                 Columns Col = Cls[i];
                 sql += @"
                     " + (i > 0 ? ", " : "") + @"@" + Col.Name + @" " + Col.Type + @"" + (Col.Length != null ? "(" + Col.Length + ")" : "") +
-                (Col.Default != null ? "= '" + Col.Default + "'" : "") + @"
+                (Col.Default != null ? "= ''" + Col.Default + "''" : "") + @"
                 ";
             }
             sql += @"
@@ -378,7 +378,7 @@ namespace ALVATIA
                 Columns Col = Columns[i];
                 sql += @"
                     " + (i > 0 ? ", " : "") + @"@" + Col.Name + @" " + Col.Type + @"" + (Col.Length != null ? "(" + Col.Length + ")" : "") +
-                (Col.Default != null ? "= '" + Col.Default + "'" : "") + @"
+                (Col.Default != null ? "= ''" + Col.Default + "''" : "") + @"
                 ";
             }
             sql += @"
@@ -438,7 +438,7 @@ namespace ALVATIA
             {
                 sql += @"
                     " + (i > 0 ? ", " : "") + "@" + Pk[i].Name + @" " + Pk[i].Type + @"" + (Pk[i].Length != null ? "(" + Pk[i].Length + ")" : "") +
-                (Pk[i].Default != null ? "= '" + Pk[i].Default + "'" : "") + @"";
+                (Pk[i].Default != null ? "= ''" + Pk[i].Default + "''" : "") + @"";
             }
 
             sql += @"
@@ -588,7 +588,7 @@ namespace ALVATIA
             {
                 sql += @"
                     " + (i > 0 ? ", " : "") + "@" + Pk[i].Name + @" " + Pk[i].Type + @"" + (Pk[i].Length != null ? "(" + Pk[i].Length + ")" : "") +
-                (Pk[i].Default != null ? "= '" + Pk[i].Default + "'" : "") + @"";
+                (Pk[i].Default != null ? "= ''" + Pk[i].Default + "''" : "") + @"";
             }
             sql += @"
             AS
