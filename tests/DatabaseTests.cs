@@ -117,9 +117,9 @@ namespace ALVATIA.Tests
             Assert.Equal("1", Scalar("SELECT Ativo FROM TestCliente WHERE Id = @Id", new SqlParameter("@Id", int.Parse(r["Id"].ToString()))).ToString());
             Common.QueryEnd(cmd);
 
-            string file = Path.Combine(site.Dir, "App_Code", "TestPedido.cs");
+            string file = Path.Combine(site.Dir, "App_Code", "TestCliente.cs");
             File.AppendAllText(file, "// kept\n");
-            site.Host.Run(SiteFixture.CreatePedido);
+            site.Host.Run(SiteFixture.CreateCliente);
             Assert.EndsWith("// kept\n", File.ReadAllText(file));
         }
 

@@ -38,12 +38,13 @@ class Session(TcpClient client, string mariaDb)
         (@"IDENTITY\s*\(\s*1\s*,\s*1\s*\)", "AUTO_INCREMENT"), (@"\s+ON\s+\[PRIMARY\]", ""), (@"\bCLUSTERED\b", ""),
         (@"WITH\s*\([^)]*\)", ""), (@"(\[\w+\]\s+)\[(\w+)\]", "$1$2"), (@"([^,(\s])(\s+CONSTRAINT\b)", "$1,$2"),
     };
-    // sys.objects (tables U, procedures P, foreign keys F) and the views over it, with the name as object_id.
+    // sys.objects (tables U, procedures P, foreign keys F, and defaults D, which MariaDB does not name, as DF_Table_Column) and the views over it, with the name as object_id.
     const string Catalog = @"
         CREATE VIEW IF NOT EXISTS sys_objects AS
         SELECT TABLE_NAME object_id, TABLE_NAME name, 'U' type, NULL parent_object_id FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE'
         UNION ALL SELECT ROUTINE_NAME, ROUTINE_NAME, 'P', NULL FROM information_schema.ROUTINES WHERE ROUTINE_SCHEMA = DATABASE()
-        UNION ALL SELECT CONSTRAINT_NAME, CONSTRAINT_NAME, 'F', TABLE_NAME FROM information_schema.TABLE_CONSTRAINTS WHERE CONSTRAINT_SCHEMA = DATABASE() AND CONSTRAINT_TYPE = 'FOREIGN KEY';
+        UNION ALL SELECT CONSTRAINT_NAME, CONSTRAINT_NAME, 'F', TABLE_NAME FROM information_schema.TABLE_CONSTRAINTS WHERE CONSTRAINT_SCHEMA = DATABASE() AND CONSTRAINT_TYPE = 'FOREIGN KEY'
+        UNION ALL SELECT CONCAT('DF_', TABLE_NAME, '_', COLUMN_NAME), CONCAT('DF_', TABLE_NAME, '_', COLUMN_NAME), 'D', TABLE_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND COLUMN_DEFAULT <> 'NULL';
         CREATE VIEW IF NOT EXISTS sys_tables AS SELECT object_id, name FROM sys_objects WHERE type = 'U';
         CREATE VIEW IF NOT EXISTS sys_foreign_keys AS SELECT object_id, name, parent_object_id FROM sys_objects WHERE type = 'F'";
 
@@ -154,6 +155,9 @@ class Session(TcpClient client, string mariaDb)
         }
         if (!run) return;
         var exec = Regex.Match(text, @"^EXEC\s+dbo\.sp_executesql\s+@statement\s*=\s*N'((?:[^']|'')*)'$", Opt);
+        var df = Regex.Match(text, @"ADD\s+CONSTRAINT\s+\[(\w+)\]\s+DEFAULT", Opt);
+        if (df.Success && Convert.ToInt32(Scalar("SELECT COUNT(*) FROM sys_objects WHERE name = @n", new() { new("@n", df.Groups[1].Value) })) > 0)
+            throw new InvalidOperationException($"There is already an object named '{df.Groups[1].Value}' in the database.");
         if (exec.Success) Batch(exec.Groups[1].Value.Replace("''", "'"), o, ps);
         else if (Translate(text, false) is var my && my != "") Query(my, o, ps, 0xFD);
     }
