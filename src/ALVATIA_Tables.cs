@@ -220,7 +220,7 @@ namespace ALVATIA
             foreach (Columns Col in Columns.Where(x => x.Default != null).ToList())
             {
                 sql += @"
-                    IF NOT EXISTS (SELECT * FROM sys.foreign_keys WHERE object_id = OBJECT_ID(N'[dbo].[FK_" + Name + @"_" + Col.Name + @"]') AND parent_object_id = OBJECT_ID(N'[dbo].[" + Name + @"]'))
+                    IF NOT EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[DF_" + Name + @"_" + Col.Name + @"]') AND parent_object_id = OBJECT_ID(N'[dbo].[" + Name + @"]'))
                     ALTER TABLE [dbo].[" + Name + @"]  ADD  CONSTRAINT [DF_" + Name + @"_" + Col.Name + @"]  DEFAULT ((" + Col.Default + @")) FOR [" + Col.Name + @"]
                 ";
             }
