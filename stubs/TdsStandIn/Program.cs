@@ -71,7 +71,7 @@ class Session(TcpClient client, string mariaDb)
                         default: throw new NotSupportedException("TDS message type " + type);
                     }
                 }
-                catch (Exception e) when (e is MySqlException or InvalidOperationException or NotSupportedException or FormatException)
+                catch (Exception e) // MariaDB's errors and what the stand-in does not take go back as TDS errors
                 {
                     o.Token(0xAA, b => { b.Write(50000); b.Write((byte)1); b.Write((byte)16); b.UsVar(e.Message); b.BVar("standin"); b.BVar(""); b.Write(1); });
                     o.Done(0xFD, 2, 0);
@@ -154,10 +154,11 @@ class Session(TcpClient client, string mariaDb)
             return;
         }
         if (!run) return;
-        var exec = Regex.Match(text, @"^EXEC\s+dbo\.sp_executesql\s+@statement\s*=\s*N'((?:[^']|'')*)'$", Opt);
+        // MariaDB's SET DEFAULT would replace a default; SQL Server refuses a second constraint of that name.
         var df = Regex.Match(text, @"ADD\s+CONSTRAINT\s+\[(\w+)\]\s+DEFAULT", Opt);
         if (df.Success && Convert.ToInt32(Scalar("SELECT COUNT(*) FROM sys_objects WHERE name = @n", new() { new("@n", df.Groups[1].Value) })) > 0)
             throw new InvalidOperationException($"There is already an object named '{df.Groups[1].Value}' in the database.");
+        var exec = Regex.Match(text, @"^EXEC\s+dbo\.sp_executesql\s+@statement\s*=\s*N'((?:[^']|'')*)'$", Opt);
         if (exec.Success) Batch(exec.Groups[1].Value.Replace("''", "'"), o, ps);
         else if (Translate(text, false) is var my && my != "") Query(my, o, ps, 0xFD);
     }
