@@ -65,7 +65,7 @@ class Session(TcpClient client, string mariaDb)
                     {
                         case 0x12: o.Write(new byte[] { 0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 11, 0, 0, 0, 0, 0, 2, 0, 0 }); break;
                         case 0x10: Login(data, o); break;
-                        case 0x01: Batch(Encoding.Unicode.GetString(data, BitConverter.ToInt32(data), data.Length - BitConverter.ToInt32(data)), o, null); o.Done(0xFD, 0, 0); break;
+                        case 0x01: Batch(Encoding.Unicode.GetString(data[BitConverter.ToInt32(data)..]), o, null); o.Done(0xFD, 0, 0); break;
                         case 0x03: Rpc(data, o); break;
                         case 0x06: o.Done(0xFD, 0x20, 0); break;
                         default: throw new NotSupportedException("TDS message type " + type);
