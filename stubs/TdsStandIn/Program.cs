@@ -16,6 +16,7 @@ Console.WriteLine("TDS stand-in listening on 127.0.0.1:" + args[0]);
 while (true)
 {
     var client = listener.AcceptTcpClient();
+    client.NoDelay = true;
     new Thread(() => new Session(client, args[1]).Run()) { IsBackground = true }.Start();
 }
 
