@@ -837,6 +837,7 @@ namespace ALVATIA
                 #region Read Data
                 SqlDataReader r = ALVATIA.Common.QueryDataReader(cmd);
                 if (r.Read()) result = " + TipoParam(Pk[0].Type) + @".Parse(r[""" + Pk[0].Name + @"""].ToString());
+                ALVATIA.Common.QueryEnd(cmd);
                 #endregion
                     ";
                 }
@@ -944,6 +945,7 @@ namespace ALVATIA
                 {
                     result.Add(new " + Name + @"(r));
                 }
+                ALVATIA.Common.QueryEnd(cmd);
                 #endregion
             }
             catch (Exception ex)
@@ -980,6 +982,7 @@ namespace ALVATIA
                 #region Read Data
                 SqlDataReader r = ALVATIA.Common.QueryDataReader(cmd);
                 if (r.Read()) result = new " + Name + @"(r);
+                ALVATIA.Common.QueryEnd(cmd);
                 #endregion
             }
             catch (Exception ex)

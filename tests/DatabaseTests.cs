@@ -7,6 +7,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Web;
 using System.Web.Hosting;
 using Microsoft.CSharp;
@@ -169,6 +170,19 @@ namespace ALVATIA.Tests
 
             Call(pedido, "Delete", idPedido);
             Assert.Null(Call(pedido, "SelecById", idPedido));
+
+            // Each call gives its connection back to the pool, so calling again opens no more connections to the server.
+            string port = new SqlConnectionStringBuilder(Connection).DataSource.Split(',')[1];
+            Func<int> open = () => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port.ToString() == port && c.State == TcpState.Established);
+            int before = open();
+            for (int i = 0; i < 10; i++)
+            {
+                object id = Call(cliente, "Insert", "Cliente " + i, true, 1m, desde);
+                Assert.NotNull(Call(cliente, "SelecById", id));
+                Assert.NotEmpty((IEnumerable)Call(cliente, "Select", "Cliente " + i));
+            }
+            Assert.Equal(before, open());
         }
 
         [Fact]
