@@ -1034,7 +1034,7 @@ namespace ALVATIA
                     return "DateTime";
             }
 
-            return string.Empty;
+            return "string";
         }
 
         // Deletar Temps

@@ -8,7 +8,7 @@ namespace ALVATIA.Tests
     public class TipoParamTests
     {
         [Fact]
-        public void GivesTheCSharpTypeOfEachKnownSqlTypeAndEmptyForOthers()
+        public void GivesTheCSharpTypeOfEachKnownSqlTypeAndStringForOthers()
         {
             var expected = new Dictionary<string, string>
             {
@@ -17,7 +17,7 @@ namespace ALVATIA.Tests
             };
             foreach (var pair in expected)
                 Assert.Equal(pair.Value, Tables.TipoParam(pair.Key));
-            Assert.Equal("", Tables.TipoParam("uniqueidentifier"));
+            Assert.Equal("string", Tables.TipoParam("nvarchar"));
         }
     }
 }
