@@ -816,7 +816,7 @@ namespace ALVATIA
                 }
                 Str += @")
         {
-            " + (Pk.Count > 0 ? TipoParam(Pk[0].Type) + " result = 0;" : "") + @"
+            " + (Pk.Count > 0 ? TipoParam(Pk[0].Type) + " result = default(" + TipoParam(Pk[0].Type) + ");" : "") + @"
 
             try
             {
@@ -836,7 +836,7 @@ namespace ALVATIA
                     Str += @"
                 #region Read Data
                 SqlDataReader r = ALVATIA.Common.QueryDataReader(cmd);
-                if (r.Read()) result = " + TipoParam(Pk[0].Type) + @".Parse(r[""" + Pk[0].Name + @"""].ToString());
+                if (r.Read()) result = " + (TipoParam(Pk[0].Type) != "string" ? TipoParam(Pk[0].Type) + ".Parse(" : "") + @"r[""" + Pk[0].Name + @"""].ToString()" + (TipoParam(Pk[0].Type) != "string" ? ")" : "") + @";
                 ALVATIA.Common.QueryEnd(cmd);
                 #endregion
                     ";
@@ -896,7 +896,7 @@ namespace ALVATIA
                 Str += @"
         #region Delete
         [System.ComponentModel.DataObjectMethod(System.ComponentModel.DataObjectMethodType.Delete, true)]
-        public static void Delete(" + (Pk.Count > 0 ? TipoParam(Pk[0].Type) + " " + Pk[0].Name : "") + @")
+        public static void Delete(" + string.Join(", ", Pk.Select(p => TipoParam(p.Type) + " " + p.Name)) + @")
         {
             try
             {
@@ -904,9 +904,9 @@ namespace ALVATIA
                 SqlCommand cmd = ALVATIA.Common._SqlComm(""" + Name + @"_Delete"", CommandType.StoredProcedure);
                 ";
 
-                if (Pk.Count > 0)
+                foreach (Columns p in Pk)
                 {
-                    Str += @"cmd.Parameters.AddWithValue(""@" + Pk[0].Name + @""", " + Pk[0].Name + @");";
+                    Str += @"cmd.Parameters.AddWithValue(""@" + p.Name + @""", " + p.Name + @");";
                 }
 
                 Str += @"
@@ -961,7 +961,7 @@ namespace ALVATIA
                 Str += @"
         #region Select By Id
         [System.ComponentModel.DataObjectMethod(System.ComponentModel.DataObjectMethodType.Select, true)]
-        public static " + Name + @" SelecById(" + (Pk.Count > 0 ? TipoParam(Pk[0].Type) + " " + Pk[0].Name : "") + @")
+        public static " + Name + @" SelecById(" + string.Join(", ", Pk.Select(p => TipoParam(p.Type) + " " + p.Name)) + @")
         {
             " + Name + @" result = null;
 
@@ -971,9 +971,9 @@ namespace ALVATIA
                 SqlCommand cmd = ALVATIA.Common._SqlComm(""" + Name + @"_SelectById"", CommandType.StoredProcedure);
                 ";
 
-                if (Pk.Count > 0)
+                foreach (Columns p in Pk)
                 {
-                    Str += @"cmd.Parameters.AddWithValue(""@" + Pk[0].Name + @""", " + Pk[0].Name + @");";
+                    Str += @"cmd.Parameters.AddWithValue(""@" + p.Name + @""", " + p.Name + @");";
                 }
 
                 Str += @"

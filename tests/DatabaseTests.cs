@@ -8,6 +8,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using System.Web;
 using System.Web.Hosting;
 using Microsoft.CSharp;
@@ -134,15 +135,22 @@ namespace ALVATIA.Tests
             return row.GetType().GetProperty(property).GetValue(row);
         }
 
-        [Fact]
-        public void GeneratedClassesInsertSelectUpdateAndDeleteRows()
+        // Compiles the site's App_Code files of these tables, as ASP.NET does.
+        Assembly Compile(params string[] tables)
         {
             var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.Data.dll", "System.Web.dll",
                 "System.Configuration.dll", typeof(Tables).Assembly.Location }) { GenerateInMemory = true };
             CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromFile(options,
-                Path.Combine(site.Dir, "App_Code", "TestCliente.cs"), Path.Combine(site.Dir, "App_Code", "TestPedido.cs"));
+                tables.Select(t => Path.Combine(site.Dir, "App_Code", t + ".cs")).ToArray());
             Assert.Empty(built.Errors.Cast<CompilerError>().Where(e => !e.IsWarning).Select(e => e.ToString()));
-            Type cliente = built.CompiledAssembly.GetType("ALVATIA.TestCliente"), pedido = built.CompiledAssembly.GetType("ALVATIA.TestPedido");
+            return built.CompiledAssembly;
+        }
+
+        [Fact]
+        public void GeneratedClassesInsertSelectUpdateAndDeleteRows()
+        {
+            Assembly built = Compile("TestCliente", "TestPedido");
+            Type cliente = built.GetType("ALVATIA.TestCliente"), pedido = built.GetType("ALVATIA.TestPedido");
 
             var desde = new DateTime(2024, 3, 15, 10, 30, 0);
             int idCliente = (int)Call(cliente, "Insert", "Maria", true, 150.25m, desde);
@@ -183,6 +191,29 @@ namespace ALVATIA.Tests
                 Assert.NotEmpty((IEnumerable)Call(cliente, "Select", "Cliente " + i));
             }
             Assert.Equal(before, open());
+        }
+
+        public static void CreateItem()
+        {
+            Tables.Create("TestItem", new List<Tables.Columns>
+            {
+                new Tables.Columns("Codigo", "varchar", "10", false, true, null, false),
+                new Tables.Columns("Linha", "int", null, false, true, null, false),
+                new Tables.Columns("Nota", "nvarchar", "50"),
+            });
+        }
+
+        [Fact]
+        public void GeneratedClassOfATableWithATextAndAnIntegerKeyTakesBoth()
+        {
+            site.Host.Run(CreateItem);
+            Type item = Compile("TestItem").GetType("ALVATIA.TestItem");
+            Call(item, "Insert", "A-1", 1, "primeira");
+            Call(item, "Insert", "A-1", 2, "segunda");
+
+            Call(item, "Delete", "A-1", 1);
+            Assert.Null(Call(item, "SelecById", "A-1", 1));
+            Assert.Equal("segunda", Get(Call(item, "SelecById", "A-1", 2), "Nota"));
         }
 
         [Fact]
