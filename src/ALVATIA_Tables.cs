@@ -242,7 +242,7 @@ namespace ALVATIA
 
                 for (int i = 0; i < Columns2.Length; i++)
                 {
-                    sql += @"" + (i > 0 ? ", " : "") + @"[" + con.Column1.Split(',')[i].ToString() + "]";
+                    sql += @"" + (i > 0 ? ", " : "") + @"[" + con.Column1.Split(',')[i] + "]";
                 }
 
                 sql += @")
@@ -530,7 +530,7 @@ namespace ALVATIA
                 for (int j = 0; j < Columns2.Length; j++)
                 {
                     sql += @"
-                        " + (j > 0 ? "And " : "") + @"" + Ret_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j].ToString() + @"
+                        " + (j > 0 ? "And " : "") + @"" + Ret_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j] + @"
                     ";
                 }
             }
@@ -644,7 +644,7 @@ namespace ALVATIA
                 for (int j = 0; j < Columns2.Length; j++)
                 {
                     sql += @"
-                        " + (j > 0 ? "And " : "") + @"" + Ret_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j].ToString() + @"
+                        " + (j > 0 ? "And " : "") + @"" + Ret_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j] + @"
                     ";
                 }
             }
