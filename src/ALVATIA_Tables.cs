@@ -501,13 +501,13 @@ namespace ALVATIA
             for (int j = 0; j < Constraints.Count; j++)
             {
                 Constraints ConInner = Constraints[j];
-                string Ret_j = "InnerTable_" + j.ToString();
+                string Alias_j = "InnerTable_" + j.ToString();
                 List<Campos> Lst_CamposInner = Campos.Select(ConInner.Table2).Where(x => x.Coluna != "*").ToList();
 
                 foreach (Campos Cmp in Lst_CamposInner)
                 {
                     sql += @"
-                        , " + Ret_j + "." + Cmp.Coluna + " as [" + ConInner.Table2 + "_" + Cmp.Coluna + @"]
+                        , " + Alias_j + "." + Cmp.Coluna + " as [" + ConInner.Table2 + "_" + Cmp.Coluna + @"]
                     ";
                 }
             }
@@ -520,17 +520,17 @@ namespace ALVATIA
             for (int i = 0; i < Constraints.Count; i++)
             {
                 Constraints ConInner = Constraints[i];
-                string Ret_i = "InnerTable_" + i.ToString();
+                string Alias_i = "InnerTable_" + i.ToString();
 
                 sql += @"
-                        Inner Join " + ConInner.Table2 + @" " + Ret_i + @" (nolock) on
+                        Inner Join " + ConInner.Table2 + @" " + Alias_i + @" (nolock) on
                 ";
                 string[] Columns2 = ConInner.Column2.Split(',');
 
                 for (int j = 0; j < Columns2.Length; j++)
                 {
                     sql += @"
-                        " + (j > 0 ? "And " : "") + @"" + Ret_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j] + @"
+                        " + (j > 0 ? "And " : "") + @"" + Alias_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j] + @"
                     ";
                 }
             }
@@ -550,7 +550,7 @@ namespace ALVATIA
             for (int i = 0; i < Constraints.Count; i++)
             {
                 Constraints ConInner = Constraints[i];
-                string Ret_i = "InnerTable_" + i.ToString();
+                string Alias_i = "InnerTable_" + i.ToString();
                 List<Campos> Lst_CamposInner = Campos.Select(ConInner.Table2).Where(x => x.Coluna != "*").ToList();
 
                 foreach (Campos Cmp in Lst_CamposInner)
@@ -558,7 +558,7 @@ namespace ALVATIA
                     if (Cmp.DataType == "varchar")
                     {
                         sql += @"
-			                Or " + Ret_i + "." + Cmp.Coluna + @" like ''%'' + @Filter + ''%''";
+			                Or " + Alias_i + "." + Cmp.Coluna + @" like ''%'' + @Filter + ''%''";
                     }
                 }
             }
@@ -612,7 +612,7 @@ namespace ALVATIA
             for (int j = 0; j < Constraints.Count; j++)
             {
                 Constraints ConInner = Constraints[j];
-                string Ret_j = "InnerTable_" + j.ToString();
+                string Alias_j = "InnerTable_" + j.ToString();
                 List<Campos> Lst_CamposInner = Campos.Select(ConInner.Table2);
 
                 foreach (Campos Cmp in Lst_CamposInner)
@@ -620,7 +620,7 @@ namespace ALVATIA
                     if (Cmp.Coluna != "*")
                     {
                         sql += @"
-                        , " + Ret_j + "." + Cmp.Coluna + " as [" + ConInner.Table2 + "_" + Cmp.Coluna + @"]
+                        , " + Alias_j + "." + Cmp.Coluna + " as [" + ConInner.Table2 + "_" + Cmp.Coluna + @"]
                     ";
                     }
                 }
@@ -634,17 +634,17 @@ namespace ALVATIA
             for (int i = 0; i < Constraints.Count; i++)
             {
                 Constraints ConInner = Constraints[i];
-                string Ret_i = "InnerTable_" + i.ToString();
+                string Alias_i = "InnerTable_" + i.ToString();
 
                 sql += @"
-                        Inner Join " + ConInner.Table2 + @" " + Ret_i + @" (nolock) on
+                        Inner Join " + ConInner.Table2 + @" " + Alias_i + @" (nolock) on
                 ";
                 string[] Columns2 = ConInner.Column2.Split(',');
 
                 for (int j = 0; j < Columns2.Length; j++)
                 {
                     sql += @"
-                        " + (j > 0 ? "And " : "") + @"" + Ret_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j] + @"
+                        " + (j > 0 ? "And " : "") + @"" + Alias_i + @"." + Columns2[j] + @" = " + Name + @"." + ConInner.Column1.Split(',')[j] + @"
                     ";
                 }
             }
